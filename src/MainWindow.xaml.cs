@@ -239,12 +239,8 @@ namespace AlviTec
                     string tempNewFile = destFile + ".new";
                     File.Copy(sourceFile, tempNewFile, true);
 
-                    if (File.Exists(destFile))
-                    {
-                        File.Delete(destFile);
-                    }
-
-                    File.Move(tempNewFile, destFile);
+                    // Move over the original in one step, so a failed move leaves the original in place.
+                    File.Move(tempNewFile, destFile, true);
 
                     return true;
                 }
